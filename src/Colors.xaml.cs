@@ -2,7 +2,8 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Graphics;
 
-namespace VELVELIA.Mobile;
+// Outside VELVELIA.Mobile itself, where the class would hide Microsoft.Maui.Graphics.Colors from the pages.
+namespace VELVELIA.Mobile.Resources.Styles;
 
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class Colors : ResourceDictionary

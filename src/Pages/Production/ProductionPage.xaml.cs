@@ -58,10 +58,10 @@ public partial class ProductionPage : ContentPage
     }
 
     /// <summary>
-    /// Keys must match the CommandParameter values in the XAML. StageOrder is always StageId plus
-    /// one, e.g. ReceivedEggs is order 2, id 1. Any other key returns null.
+    /// Keys must match the CommandParameter values in the XAML. StageId is always StageOrder plus
+    /// one, e.g. ReceivedEggs is id 2, order 1. Any other key returns null.
     /// </summary>
-    private static (int StageOrder, int StageId, string Title, string ImageFile)? GetStageInfo(string key)
+    private static (int StageId, int StageOrder, string Title, string ImageFile)? GetStageInfo(string key)
     {
         return key switch
         {
