@@ -23,7 +23,10 @@ public partial class CoordinatesPage : ContentPage
     {
         base.OnAppearing();
         await _db.EnsureInitializedAsync();
-        var profile = await _authService.GetHatcheryProfileAsync();
+        // Checks the device connection first, as the infrastructure page does.
+        var profile = Connectivity.Current.NetworkAccess == NetworkAccess.Internet
+            ? await _authService.GetHatcheryProfileAsync()
+            : null;
         var user = await _db.Database.Table<Udetail>().FirstOrDefaultAsync();
         var local = user == null ? null : await _db.Database.FindAsync<HatcheryCoordinatesLocal>(user.HatcheryID);
 
@@ -39,8 +42,8 @@ public partial class CoordinatesPage : ContentPage
             return;
         }
 
-        if (!decimal.TryParse(LatitudeEntry.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var latitude) ||
-            !decimal.TryParse(LongitudeEntry.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var longitude))
+        if (!decimal.TryParse(LatitudeEntry.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var latitude) ||
+            !decimal.TryParse(LongitudeEntry.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var longitude))
         {
             await DisplayAlert("Validation", "Enter latitude and longitude as numbers.", "OK");
             return;
