@@ -68,7 +68,8 @@ namespace VELVELIA.Mobile.Services
 
         private static MemoryStream CompressImage(Stream source)
         {
-            using var inputBitmap = SKBitmap.Decode(source);
+            // Wrapped so decoding leaves the caller's stream open for a retry after a failed upload.
+            using var inputBitmap = SKBitmap.Decode(new SKManagedStream(source));
 
             // Scale down only if needed — never upscale.
             SKBitmap outputBitmap = inputBitmap;
