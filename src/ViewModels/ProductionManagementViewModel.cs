@@ -691,6 +691,7 @@ public partial class ProductionManagementViewModel : BaseProfileViewModel
         EditingTransaction.AddRemove = CurrentAddRemove;
         EditingTransaction.Remarks = SelectedRemark?.RemarkName;
         EditingTransaction.LastModifiedOn = modifiedOn;
+        EditingTransaction.IsSynced = 0;
 
         await _db.Database.UpdateAsync(EditingTransaction);
     }
@@ -739,6 +740,7 @@ public partial class ProductionManagementViewModel : BaseProfileViewModel
         EditingTransaction.AddRemove = 1;
         EditingTransaction.Remarks = "From Production Stage";
         EditingTransaction.LastModifiedOn = modifiedOn;
+        EditingTransaction.IsSynced = 0;
 
         // Species, stage and CreatedOn of the linked row are kept, so the pair stays matchable by
         // FindLinkedPreviousStageTransactionAsync.
@@ -749,6 +751,7 @@ public partial class ProductionManagementViewModel : BaseProfileViewModel
         linkedPrevTxn.AddRemove = 2;
         linkedPrevTxn.Remarks = "To Next Phase";
         linkedPrevTxn.LastModifiedOn = modifiedOn;
+        linkedPrevTxn.IsSynced = 0;
 
         await _db.Database.UpdateAsync(linkedPrevTxn);
         await _db.Database.UpdateAsync(EditingTransaction);
