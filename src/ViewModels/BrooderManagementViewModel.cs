@@ -300,6 +300,7 @@ public partial class BrooderManagementViewModel : BaseProfileViewModel
                 EditingTransaction.ProductionMonth = month;
                 EditingTransaction.ProductionYear = year;
                 EditingTransaction.LastModifiedOn = utcNow.ToString("o");
+                EditingTransaction.IsSynced = 0;
 
                 await _db.Database.UpdateAsync(EditingTransaction);
                 UpdateStatsForCurrentSpecies();

@@ -67,6 +67,8 @@ public class BrooderAndSyncTests : AppTest
         ReachHome();
         Do("tap Brooders", "pick Species Rohu");
         AddBrooders(LastMonth, "10", "5");
+        // Reopened, the page holds the rows as the push left them: synced.
+        Do("back", "tap Brooders", "pick Species Rohu");
 
         Assert.Contains("ALERT Not Editable: Only the most recent Add or Remove record can be edited.", Do("tap Edit item 2"));
         var dialog = Do("tap Edit item 1");
