@@ -111,7 +111,12 @@ public class SalesTests : AppTest
 
         var receipt = Path.Combine(DataFolder, "AppData", "Receipts", $"PaymentReceipt_{paid.TransactionId}.pdf");
         Assert.Contains($"SHARE PaymentReceipt_{paid.TransactionId}.pdf -> {Path.Combine(DataFolder, "Cache", $"PaymentReceipt_{paid.TransactionId}.pdf")}", page);
-        AssertOnePagePdf(File.ReadAllBytes(receipt));
+        var pdf = File.ReadAllBytes(receipt);
+        AssertOnePagePdf(pdf);
+        // The Hindi labels need the shipped Rajdhani fonts; the default typeface has no Devanagari.
+        var text = Encoding.Latin1.GetString(pdf);
+        Assert.Contains("+Rajdhani-Regular", text);
+        Assert.Contains("+Rajdhani-SemiBold", text);
     }
 
     [Fact]
