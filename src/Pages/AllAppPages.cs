@@ -47,13 +47,13 @@ namespace VELVELIA.Mobile.Pages {
             if (profile == null) {
                 profile = new Udetail {
                     Uid = 1,
-                    MPIN = mpin,
+                    MPIN = LoginViewModel.HashMpin(mpin),
                     Pincreated = true
                 };
                 await db.InsertAsync(profile);
             }
             else {
-                profile.MPIN = mpin;
+                profile.MPIN = LoginViewModel.HashMpin(mpin);
                 profile.Pincreated = true;
                 await db.UpdateAsync(profile);
             }

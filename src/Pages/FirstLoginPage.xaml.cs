@@ -31,8 +31,8 @@ public partial class FirstloginPage : ContentPage
     }
 
     /// <summary>
-    /// async void so the override can await; every failure below is swallowed by the empty catch,
-    /// leaving labels blank and buttons hidden rather than crashing the page.
+    /// async void so the override can await; a failure below is shown in an alert rather than
+    /// crashing the page, and the labels stay blank and the buttons hidden.
     /// </summary>
     protected override async void OnAppearing()
     {
@@ -40,10 +40,11 @@ public partial class FirstloginPage : ContentPage
         try
         {
             // A null status leaves every label empty and every button at its XAML default of
-            // hidden, so nothing can be opened from this page.
+            // hidden, so nothing can be opened from this page until it appears again.
             var status = await _authService.GetProfileStatusDtoAsync();
             if (status == null)
             {
+                await DisplayAlert("Error", "Could not load profile status. Please check your connection and try again.", "OK");
                 return;
             }
 
@@ -81,8 +82,9 @@ public partial class FirstloginPage : ContentPage
                 SetMPINButton.IsVisible = false;
             }
         }
-        catch
+        catch (Exception ex)
         {
+            await DisplayAlert("Error", ex.Message, "OK");
         }
     }
 

@@ -477,7 +477,8 @@ public static class PdfReceiptService
         {
             Typeface   = face,
             TextSize   = size,
-            
+            // The fonts have no italic face, so italic text is slanted.
+            TextSkewX  = italic ? -0.25f : 0f,
             Color      = SKColors.Black,
             IsAntialias = true,
         };

@@ -134,14 +134,14 @@ public partial class BrooderManagementViewModel : BaseProfileViewModel
     {
         if (transaction is null) return;
 
-        // Only allow editing the most recent Add or Remove record
+        // Only allow editing the most recent Add or Remove record of the record's species
         var lastAdd = _allTransactions
-            .Where(t => t.AddRemove == 1)
+            .Where(t => t.SpeciesId == transaction.SpeciesId && t.AddRemove == 1)
             .OrderByDescending(t => t.CreatedOn)
             .FirstOrDefault();
 
         var lastRemove = _allTransactions
-            .Where(t => t.AddRemove == 2)
+            .Where(t => t.SpeciesId == transaction.SpeciesId && t.AddRemove == 2)
             .OrderByDescending(t => t.CreatedOn)
             .FirstOrDefault();
 
@@ -423,6 +423,8 @@ public partial class BrooderManagementViewModel : BaseProfileViewModel
             }
             else
             {
+                // The save still holds IsBusy, which would make LoadAsync return at once.
+                IsBusy = false;
                 await LoadAsync();
             }
         }

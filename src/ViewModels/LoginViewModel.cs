@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Diagnostics.CodeAnalysis;
+using System.Security.Cryptography;
 using VELVELIA.Mobile.Models;
 using VELVELIA.Mobile.Data;
 using VELVELIA.Mobile.Services;
@@ -13,6 +14,10 @@ public partial class LoginViewModel : ObservableObject
 {
     private readonly AuthService _authService;
     private readonly InitialSyncService _initialSyncService;
+
+    // Wrong MPINs are counted across starts; at the limit only a password sign-in resets them.
+    private const string MpinFailedAttemptsKey = "MpinFailedAttempts";
+    private const int MaxMpinAttempts = 5;
 
     public LoginViewModel(AuthService authService, InitialSyncService initialSyncService)
     {
@@ -170,6 +175,7 @@ public partial class LoginViewModel : ObservableObject
             }
 
             AppSession.IsOnlineLogin = true;
+            Preferences.Default.Remove(MpinFailedAttemptsKey);
             await _initialSyncService.EnsureUdetailAsync(result.Data);
 
             bool mpinSet = await IsMpinSetAsync();
@@ -241,11 +247,28 @@ public partial class LoginViewModel : ObservableObject
                 return;
             }
 
-            if (!string.Equals(udetail.MPIN, entered, StringComparison.Ordinal))
+            int failedAttempts = Preferences.Default.Get(MpinFailedAttemptsKey, 0);
+            if (failedAttempts >= MaxMpinAttempts)
             {
+                await Application.Current.MainPage.DisplayAlert(
+                    "Error", "Too many wrong MPIN attempts. Please login with your password.", "OK");
+                return;
+            }
+
+            if (!MpinMatches(udetail.MPIN, entered))
+            {
+                Preferences.Default.Set(MpinFailedAttemptsKey, failedAttempts + 1);
                 await Application.Current.MainPage.DisplayAlert(
                     "Error", "Invalid MPIN", "OK");
                 return;
+            }
+            Preferences.Default.Remove(MpinFailedAttemptsKey);
+
+            // An MPIN saved in plain text before MPINs were hashed is hashed on its first use.
+            if (!udetail.MPIN.Contains(':'))
+            {
+                udetail.MPIN = HashMpin(entered);
+                await db.UpdateAsync(udetail);
             }
 
             var data = new LoginResponse
@@ -268,5 +291,23 @@ public partial class LoginViewModel : ObservableObject
         {
             IsBusy = false;
         }
+    }
+
+    /// <summary>The stored form of an MPIN: a random salt and its PBKDF2 hash, both Base64, joined by ':'.</summary>
+    internal static string HashMpin(string mpin)
+    {
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var hash = Rfc2898DeriveBytes.Pbkdf2(mpin, salt, 100_000, HashAlgorithmName.SHA256, 32);
+        return $"{Convert.ToBase64String(salt)}:{Convert.ToBase64String(hash)}";
+    }
+
+    /// <summary>Compares an entered MPIN with the stored one; a stored value without ':' is an MPIN saved in plain text.</summary>
+    private static bool MpinMatches(string stored, string entered)
+    {
+        var parts = stored.Split(':');
+        if (parts.Length != 2)
+            return string.Equals(stored, entered, StringComparison.Ordinal);
+        var hash = Rfc2898DeriveBytes.Pbkdf2(entered, Convert.FromBase64String(parts[0]), 100_000, HashAlgorithmName.SHA256, 32);
+        return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[1]));
     }
 }

@@ -163,12 +163,12 @@ public partial class ProductionManagementViewModel : BaseProfileViewModel
         // "To Next Phase" records during Remove should not be edited by the user
         if (string.Equals(transaction.Remarks, "To Next Phase", StringComparison.OrdinalIgnoreCase)) return;
 
-        // Only allow editing the most recent Add and Remove records
-        var lastAdd = _allTransactions.Where(t =>
+        // Only allow editing the most recent Add and Remove records of the record's species
+        var lastAdd = _allTransactions.Where(t => t.SpeciesId == transaction.SpeciesId &&
                 t.AddRemove == 1 && !string.Equals(t.Remarks, "To Next Phase", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(t => t.CreatedOn)
             .FirstOrDefault();
-        var lastRemove = _allTransactions.Where(t =>
+        var lastRemove = _allTransactions.Where(t => t.SpeciesId == transaction.SpeciesId &&
                 t.AddRemove == 2 && !string.Equals(t.Remarks, "To Next Phase", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(t => t.CreatedOn)
             .FirstOrDefault();
@@ -423,6 +423,8 @@ public partial class ProductionManagementViewModel : BaseProfileViewModel
                 await ShowAlert("Sync Warning", "Data saved locally but could not sync to server. It will sync later.");
                 return;
             }
+            // The save still holds IsBusy, which would make LoadAsync return at once.
+            IsBusy = false;
             await LoadAsync();
         }
         catch

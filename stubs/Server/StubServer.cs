@@ -202,7 +202,7 @@ public static class StubServer
             r => state.Stages.All(s => s.StageId != r.StageId) ? $"Unknown stage {r.StageId}."
                : r.Quantity <= 0 ? "Quantity must be greater than zero." : null));
 
-        // ---- Pricing: the POST carries the hatchery's whole price list ----
+        // ---- Pricing: the POST upserts a batch; a row leaves the list only as IsActive false ----
         app.MapGet("/api/Pricing", (HttpContext c) => state.Prices.Where(p => p.HatcheryId == Me(c).HatcheryId)
             .Select(p => new { p.PriceId, p.SpeciesId, SpeciesName = state.SpeciesName(p.SpeciesId), p.Stage, p.RatePerUnitCount, p.UnitCount, p.IsActive })
             .ToList());
@@ -234,7 +234,6 @@ public static class StubServer
                 (row.SpeciesId, row.Stage, row.RatePerUnitCount, row.UnitCount, row.EffectiveFrom, row.IsActive) =
                     (p.SpeciesId, stage, p.RatePerUnitCount, p.UnitCount, p.EffectiveFrom, p.IsActive);
             }
-            state.Prices.RemoveAll(r => r.HatcheryId == h.HatcheryId && !kept.Contains(r));
             return Results.Ok(new { success = true, count = kept.Count });
         });
 

@@ -1,4 +1,6 @@
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Networking;
 using SQLite;
 using VELVELIA.Mobile.Models;
 using VELVELIA.Mobile.Services;
@@ -12,6 +14,14 @@ public class BrooderAndSyncTests : AppTest
             $"type Female Count {females}", $"type Avg Male Weight (kg) {maleWeight}", "tap Save");
 
     private static string LastMonth => DateTime.Now.AddMonths(-1).ToString("MMMM yyyy", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>The handlers on the phone's connectivity event, once the view models that nothing holds are finalized.</summary>
+    private static int ConnectivityListeners()
+    {
+        GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
+        var changed = Connectivity.Current.GetType().GetField("ConnectivityChanged", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        return ((Delegate?)changed.GetValue(Connectivity.Current))?.GetInvocationList().Length ?? 0;
+    }
 
     [Fact]
     public void AddedBroodersArePushedOnlineAndWaitForTheNextPushOffline()
@@ -59,6 +69,8 @@ public class BrooderAndSyncTests : AppTest
             db.DeleteAll<HatcherySpeciesMappingLocal>();
         Do("back", "tap Brooders");
         Assert.Contains("ALERT Validation: Please select a species first.", Do("tap Add"));
+        // The page that was left lets its view model go: only the open page's one listens.
+        Assert.Equal(1, ConnectivityListeners());
     }
 
     [Fact]
@@ -69,6 +81,10 @@ public class BrooderAndSyncTests : AppTest
         AddBrooders(LastMonth, "10", "5");
         // Reopened, the page holds the rows as the push left them: synced.
         Do("back", "tap Brooders", "pick Species Rohu");
+        // A newer addition of another species leaves Rohu's latest one editable.
+        Do("pick Species Catla");
+        AddBrooders(LastMonth, "3", "4");
+        Do("pick Species Rohu");
 
         Assert.Contains("ALERT Not Editable: Only the most recent Add or Remove record can be edited.", Do("tap Edit item 2"));
         var dialog = Do("tap Edit item 1");

@@ -107,8 +107,13 @@ public class ProductionTests : AppTest
         Sheet("Receive", "100", "pick Remarks Purchased");
         var older = Do("tap Edit item 3");
         Assert.Contains("ALERT Not Editable: Only the most recent Add or Remove record can be edited.", older);
+        // A newer receipt of another species leaves Rohu's latest one editable.
+        Do("pick Species Catla");
+        Sheet("Receive", "50", "pick Remarks Purchased");
+        Do("pick Species Rohu");
         var simple = Do("tap Edit item 1", "type Quantity 300", "tap Save");
         Assert.Contains("Total: 25300 Nos.", simple);
+        Assert.Contains("  300 Nos.  Purchased", simple);   // reloaded after the push
         Assert.Equal(300d, Rows(2).Single(r => r.Remarks == "Purchased").Quantity);
     }
 

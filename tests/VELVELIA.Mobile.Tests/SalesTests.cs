@@ -45,9 +45,11 @@ public class SalesTests : AppTest
         page = Do("tap Save");
         Assert.Contains("ALERT Success: Pricing saved successfully.", page);
         Assert.Contains("button Save (disabled)", page);
-        var server = State.Prices.OrderBy(p => p.PriceId).Select(p => (p.PriceId, p.SpeciesId, p.Stage, p.RatePerUnitCount, p.UnitCount)).ToList();
-        Assert.Equal([(2, 1, "Fry Production", 500m, 1000), (3, 2, "Broodstock", 120.5m, 10)], server);
-        Assert.Equal(server, Local<HatcheryPriceLocal>().OrderBy(p => p.PriceId).Select(p => (p.PriceId, p.SpeciesId, p.Stage, p.RatePerUnitCount, p.UnitCount)));
+        Assert.Contains("list of 2:", page);
+        // The batch only upserts, so the deleted row goes inactive.
+        var server = State.Prices.OrderBy(p => p.PriceId).Select(p => (p.PriceId, p.SpeciesId, p.Stage, p.RatePerUnitCount, p.UnitCount, p.IsActive)).ToList();
+        Assert.Equal([(1, 1, "Broodstock", 250m, 1, false), (2, 1, "Fry Production", 500m, 1000, true), (3, 2, "Broodstock", 120.5m, 10, true)], server);
+        Assert.Equal(server, Local<HatcheryPriceLocal>().OrderBy(p => p.PriceId).Select(p => (p.PriceId, p.SpeciesId, p.Stage, p.RatePerUnitCount, p.UnitCount, p.IsActive == 1)));
     }
 
     [Fact]

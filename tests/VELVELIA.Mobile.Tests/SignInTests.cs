@@ -90,7 +90,8 @@ public class SignInTests : AppTest
         Assert.Contains("ALERT Success: MPIN saved.", home);
         Assert.Contains("== Home ==", home);
         var user = Assert.Single(Local<Udetail>());
-        Assert.Equal(("123456", true), (user.MPIN, user.Pincreated));
+        Assert.True(user.Pincreated);
+        Assert.DoesNotContain("123456", user.MPIN);   // stored hashed
         Assert.Equal(7, Local<ProductionStageMaster>().Count);
         Assert.Equal(7, Local<RemarksMaster>().Count);
         Assert.Equal(["Catla", "Rohu"], Local<HatcherySpeciesMappingLocal>().Select(s => s.SpeciesName).Order());
@@ -104,6 +105,17 @@ public class SignInTests : AppTest
     {
         ReachHome();
         Assert.Contains("#5 button Login with MPIN", Restart());
+        // Five wrong MPINs lock MPIN sign-in, across a restart, until a password sign-in.
+        for (var pin = 111111; pin <= 111115; pin++)
+            Assert.Contains("ALERT Error: Invalid MPIN", Do($"type 6-digit MPIN {pin}", "tap Login with MPIN"));
+        Restart();
+        Assert.Contains("ALERT Error: Too many wrong MPIN attempts. Please login with your password.",
+            Do("type 6-digit MPIN 123456", "tap Login with MPIN"));
+        Assert.Contains("== Home ==", SignIn());
+        Do("tap Logout");
+        // An MPIN stored in plain text before MPINs were hashed still signs in, and is then hashed.
+        using (var db = new SQLiteConnection(Path.Combine(DataFolder, "AppData", "velvelia_local.db")))
+            db.Execute("UPDATE Udetail SET MPIN = ?", "123456");
         Server.StopAsync().GetAwaiter().GetResult();
 
         Assert.Contains("ALERT Error: Enter 6-digit MPIN", Do("type 6-digit MPIN 1234", "tap Login with MPIN"));
@@ -113,6 +125,7 @@ public class SignInTests : AppTest
         Assert.Contains("== Home ==", home);
         Assert.Contains("Login Status:\nOffline", home);
         Assert.DoesNotContain("ALERT", home);
+        Assert.DoesNotContain("123456", Assert.Single(Local<Udetail>()).MPIN);
     }
 
     [Fact]

@@ -25,7 +25,7 @@ public partial class PhotographPage : ContentPage
     }
 
     /// <summary>
-    /// Android 13 (API 33) and later grant photo access through the media permission; older
+    /// Android 13 (API 33) and later grant photo access through the photos permission; older
     /// versions use storage read and write. Results are ignored, so denial is not handled here.
     /// </summary>
     private static async Task RequestStoragePermissionsAsync()
@@ -34,7 +34,7 @@ public partial class PhotographPage : ContentPage
 
         if (OperatingSystem.IsAndroidVersionAtLeast(33))
         {
-            await Permissions.RequestAsync<Permissions.Media>();
+            await Permissions.RequestAsync<Permissions.Photos>();
             return;
         }
 

@@ -19,6 +19,8 @@ public partial class PricingPage : ContentPage
     };
 
     private readonly ObservableCollection<PricingListItem> _prices = new();
+    // Saved rows deleted from the grid; Save sends them inactive, since the batch only upserts.
+    private readonly List<PricingListItem> _deletedPrices = new();
     private AuthService? _authService;
     private LocalDbContext? _db;
     private bool _isLoaded;
@@ -84,9 +86,10 @@ public partial class PricingPage : ContentPage
         var prices = await _authService.GetHatcheryPricesAsync();
 
         _prices.Clear();
+        _deletedPrices.Clear();
         if (prices != null)
         {
-            foreach (var p in prices.OrderBy(x => x.SpeciesId).ThenBy(x => x.Stage))
+            foreach (var p in prices.Where(x => x.IsActive != false).OrderBy(x => x.SpeciesId).ThenBy(x => x.Stage))
             {
                 // A missing species id becomes 0, which displays as "Unknown" and is never sent
                 // back on Save.
@@ -284,6 +287,8 @@ public partial class PricingPage : ContentPage
 
             if (toRemovePrice != null)
                 _prices.Remove(toRemovePrice);
+            if (toRemovePrice?.PriceId > 0)
+                _deletedPrices.Add(toRemovePrice);
 
             _hasUnsavedChanges = true;
             UpdateButtonsAndInfo();
@@ -321,14 +326,17 @@ public partial class PricingPage : ContentPage
     {
         if (_authService == null) return;
 
-        if (_prices.Count == 0)
+        if (_prices.Count == 0 && _deletedPrices.Count == 0)
         {
             await DisplayAlert("Info", "No pricing to save.", "OK");
             return;
         }
 
-        // POST all current rows (new + edited) in a single batch request
+        // POST all current rows (new + edited) in a single batch request, with the deleted ones
+        // whose species and stage were not added again marked inactive
         var toSave = _prices
+            .Concat(_deletedPrices.Where(d => !_prices.Any(p => p.SpeciesId == d.SpeciesId &&
+                string.Equals(p.Stage, d.Stage, StringComparison.OrdinalIgnoreCase))))
             .Where(p => p.SpeciesId > 0 && !string.IsNullOrWhiteSpace(p.Stage) && p.RatePerUnitCount > 0)
             .Select(p => new HatcheryPriceUpsertMobileDto
             {
@@ -338,7 +346,7 @@ public partial class PricingPage : ContentPage
                 RatePerUnitCount = p.RatePerUnitCount,
                 UnitCount = p.UnitCount > 0 ? p.UnitCount : 1,
                 EffectiveFrom = DateTime.UtcNow,
-                IsActive = true
+                IsActive = !_deletedPrices.Contains(p)
             })
             .ToList();
 

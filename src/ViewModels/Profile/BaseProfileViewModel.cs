@@ -14,16 +14,26 @@ namespace VELVELIA.Mobile.ViewModels.Profile
         public bool IsNotBusy => !IsBusy;
         public bool CanUpdate => IsOnline && !IsBusy;
 
+        private readonly EventHandler<ConnectivityChangedEventArgs> _connectivityChanged;
+
         protected BaseProfileViewModel()
         {
             // Writes the field, not the property, so no change events fire during construction.
             isOnline = Connectivity.Current.NetworkAccess == NetworkAccess.Internet;
-            Connectivity.ConnectivityChanged += OnConnectivityChanged;
+            // The static event holds the view model only weakly, so a discarded one can be
+            // collected and its finalizer removes the handler.
+            var weakSelf = new WeakReference<BaseProfileViewModel>(this);
+            _connectivityChanged = (sender, e) =>
+            {
+                if (weakSelf.TryGetTarget(out var viewModel))
+                    viewModel.OnConnectivityChanged(sender, e);
+            };
+            Connectivity.ConnectivityChanged += _connectivityChanged;
         }
 
         ~BaseProfileViewModel()
         {
-            Connectivity.ConnectivityChanged -= OnConnectivityChanged;
+            Connectivity.ConnectivityChanged -= _connectivityChanged;
         }
 
         private void OnConnectivityChanged(object? sender, ConnectivityChangedEventArgs e)
