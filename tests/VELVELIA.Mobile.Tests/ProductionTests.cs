@@ -115,6 +115,7 @@ public class ProductionTests : AppTest
         Assert.Contains("Total: 25300 Nos.", simple);
         Assert.Contains("  300 Nos.  Purchased", simple);   // reloaded after the push
         Assert.Equal(300d, Rows(2).Single(r => r.Remarks == "Purchased").Quantity);
+        Assert.Contains(State.SeedProduction, r => r.Remarks == "Purchased" && r.Quantity == 300m);
     }
 
     [Fact]
