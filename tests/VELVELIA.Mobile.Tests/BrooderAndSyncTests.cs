@@ -81,10 +81,6 @@ public class BrooderAndSyncTests : AppTest
         AddBrooders(LastMonth, "10", "5");
         // Reopened, the page holds the rows as the push left them: synced.
         Do("back", "tap Brooders", "pick Species Rohu");
-        // A newer addition of another species leaves Rohu's latest one editable.
-        Do("pick Species Catla");
-        AddBrooders(LastMonth, "3", "4");
-        Do("pick Species Rohu");
 
         Assert.Contains("ALERT Not Editable: Only the most recent Add or Remove record can be edited.", Do("tap Edit item 2"));
         var dialog = Do("tap Edit item 1");

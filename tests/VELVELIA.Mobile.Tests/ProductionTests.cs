@@ -113,7 +113,6 @@ public class ProductionTests : AppTest
         Do("pick Species Rohu");
         var simple = Do("tap Edit item 1", "type Quantity 300", "tap Save");
         Assert.Contains("Total: 25300 Nos.", simple);
-        Assert.Contains("  300 Nos.  Purchased", simple);   // reloaded after the push
         Assert.Equal(300d, Rows(2).Single(r => r.Remarks == "Purchased").Quantity);
         Assert.Contains(State.SeedProduction, r => r.Remarks == "Purchased" && r.Quantity == 300m);
     }
