@@ -297,8 +297,7 @@ public partial class LoginViewModel : ObservableObject
     internal static string HashMpin(string mpin)
     {
         var salt = RandomNumberGenerator.GetBytes(16);
-        var hash = Rfc2898DeriveBytes.Pbkdf2(mpin, salt, 100_000, HashAlgorithmName.SHA256, 32);
-        return $"{Convert.ToBase64String(salt)}:{Convert.ToBase64String(hash)}";
+        return $"{Convert.ToBase64String(salt)}:{Convert.ToBase64String(DeriveMpinHash(mpin, salt))}";
     }
 
     /// <summary>Compares an entered MPIN with the stored one; a stored value without ':' is an MPIN saved in plain text.</summary>
@@ -307,7 +306,10 @@ public partial class LoginViewModel : ObservableObject
         var parts = stored.Split(':');
         if (parts.Length != 2)
             return string.Equals(stored, entered, StringComparison.Ordinal);
-        var hash = Rfc2898DeriveBytes.Pbkdf2(entered, Convert.FromBase64String(parts[0]), 100_000, HashAlgorithmName.SHA256, 32);
+        var hash = DeriveMpinHash(entered, Convert.FromBase64String(parts[0]));
         return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[1]));
     }
+
+    private static byte[] DeriveMpinHash(string mpin, byte[] salt)
+        => Rfc2898DeriveBytes.Pbkdf2(mpin, salt, 100_000, HashAlgorithmName.SHA256, 32);
 }
