@@ -19,32 +19,32 @@ public partial class ProductionManagementViewModel : BaseProfileViewModel
     private readonly int _stageId;
     private readonly int _stageOrder;
 
-    [ObservablePropertyAttribute] private string productionStageName;
-    [ObservablePropertyAttribute] private string productionStageImage;
-    [ObservablePropertyAttribute] private SelectableSpeciesItem selectedSpecies;
+    [ObservableProperty] private string productionStageName;
+    [ObservableProperty] private string productionStageImage;
+    [ObservableProperty] private SelectableSpeciesItem selectedSpecies;
 
     public event EventHandler RequestShowBottomSheet;
 
     private List<SeedProductionTransaction> _allTransactions = new();
 
-    [ObservablePropertyAttribute] private string totalQuantityText = "0";
-    [ObservablePropertyAttribute] private string upToLastMonthQuantityText = "0";
+    [ObservableProperty] private string totalQuantityText = "0";
+    [ObservableProperty] private string upToLastMonthQuantityText = "0";
 
     public ObservableCollection<SeedProductionTransaction> RecentRecords { get; } = new();
     public ObservableCollection<SelectableSpeciesItem> SpeciesOptions { get; } = new();
 
     // Dialog fields
-    [ObservablePropertyAttribute] private string dialogTitle = string.Empty;
-    [ObservablePropertyAttribute] private int currentAddRemove;
-    [ObservablePropertyAttribute] private SeedProductionTransaction editingTransaction;
+    [ObservableProperty] private string dialogTitle = string.Empty;
+    [ObservableProperty] private int currentAddRemove;
+    [ObservableProperty] private SeedProductionTransaction editingTransaction;
     public ObservableCollection<RemarksMaster> RemarksList { get; } = new();
-    [ObservablePropertyAttribute] private bool showPreviousStageInfo;
-    [ObservablePropertyAttribute] private string previousStageName = string.Empty;
-    [ObservablePropertyAttribute] private string previousStageAvailableText = string.Empty;
-    [ObservablePropertyAttribute] private string dialogQuantityText = string.Empty;
-    [ObservablePropertyAttribute] private RemarksMaster selectedRemark;
+    [ObservableProperty] private bool showPreviousStageInfo;
+    [ObservableProperty] private string previousStageName = string.Empty;
+    [ObservableProperty] private string previousStageAvailableText = string.Empty;
+    [ObservableProperty] private string dialogQuantityText = string.Empty;
+    [ObservableProperty] private RemarksMaster selectedRemark;
     public ObservableCollection<MonthYearOption> MonthYearOptions { get; } = new();
-    [ObservablePropertyAttribute] private MonthYearOption selectedMonthYear;
+    [ObservableProperty] private MonthYearOption selectedMonthYear;
 
     public ProductionManagementViewModel(
         LocalDbContext db,
@@ -722,8 +722,7 @@ public partial class ProductionManagementViewModel : BaseProfileViewModel
             hatcheryId, EditingTransaction.SpeciesId, previousStageId.Value);
         // The linked removal is already subtracted from the previous stage, so it is added back.
         // Example: 40 available plus a linked 60 allows up to 100.
-        double currentExcludeQty = linkedPrevTxn.Quantity;
-        double availableForCheck = availPrev + currentExcludeQty;
+        double availableForCheck = availPrev + linkedPrevTxn.Quantity;
 
         if (quantity > availableForCheck)
         {
