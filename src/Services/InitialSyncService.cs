@@ -65,8 +65,7 @@ public class InitialSyncService
     public async Task SyncHatcheryProfileAsync()
     {
         await _db.EnsureInitializedAsync();
-        var db = _db.Database;
-        await SyncHatcheryProfileCoreAsync(db);
+        await SyncHatcheryProfileCoreAsync(_db.Database);
     }
 
     private async Task SyncHatcheryProfileCoreAsync(SQLiteAsyncConnection db)

@@ -251,8 +251,7 @@ public static class PdfReceiptService
         // receipt title
         using (var paint = MakePaint(15, bold: true))
         {
-            // 559 = PageW − Margin (595 − 36).
-            var textRect = new SKRect(Margin, y, 559, y + 22);
+            var textRect = new SKRect(Margin, y, PageW - Margin, y + 22);
             DrawCentredText(canvas, title, textRect, paint);
         }
         // 26 is the 22pt title box plus 4pt spacing.

@@ -103,7 +103,7 @@ namespace VELVELIA.Mobile.Services
             finally
             {
                 if (ownsBitmap)
-                    (outputBitmap as IDisposable)?.Dispose();
+                    outputBitmap.Dispose();
             }
         }
     }

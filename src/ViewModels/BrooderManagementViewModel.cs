@@ -73,9 +73,8 @@ public partial class BrooderManagementViewModel : BaseProfileViewModel
             IsBusy = true;
             await _db.EnsureInitializedAsync();
 
-            var all = await _db.Database.Table<HatcheryBroodstockTransaction>()
+            _allTransactions = await _db.Database.Table<HatcheryBroodstockTransaction>()
                 .Where(t => t.IsDeleted == 0).ToListAsync();
-            _allTransactions = all;
 
             UpdateStatsForCurrentSpecies();
         }

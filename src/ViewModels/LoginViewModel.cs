@@ -145,7 +145,7 @@ public partial class LoginViewModel : ObservableObject
                     IsLoginProgressVisible = false;
                     LoginStageIndex = 0;
                     Application.Current.MainPage = new NavigationPage(
-                        Microsoft.Extensions.DependencyInjection.ActivatorUtilities
+                        ActivatorUtilities
                             .CreateInstance<Pages.ChangePasswordPage>(
                                 Application.Current.Handler.MauiContext.Services));
                 });
@@ -155,7 +155,7 @@ public partial class LoginViewModel : ObservableObject
             // Hatchery ID mismatch guard — block login with a different account
             var guardCtx = new LocalDbContext(); await guardCtx.EnsureInitializedAsync();
             var existingUdetail = await guardCtx.Database
-                .Table<VELVELIA.Mobile.Models.Udetail>().FirstOrDefaultAsync(x => x.Uid == 1);
+                .Table<Udetail>().FirstOrDefaultAsync(x => x.Uid == 1);
             if (existingUdetail != null &&
                 (existingUdetail.HatcheryID != result.Data.HatcheryId ||
                  !string.Equals(existingUdetail.Username, result.Data.Username, StringComparison.OrdinalIgnoreCase)))
