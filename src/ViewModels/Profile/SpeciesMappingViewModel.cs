@@ -48,7 +48,7 @@ public partial class SpeciesMappingViewModel : BaseProfileViewModel
                 }
             }
 
-            // ✅ BEST: pre-select from SpeciesIds (numbers)
+            // Pre-select from SpeciesIds (numbers)
             var ids = details?.SpeciesIds;
             // A non-empty id list wins and returns early, so the name fallback runs only when ids
             // are null or empty.
@@ -60,7 +60,7 @@ public partial class SpeciesMappingViewModel : BaseProfileViewModel
                 return;
             }
 
-            // ✅ fallback to names list if SpeciesIds isn't present
+            // Fall back to the names list if SpeciesIds isn't present
             var names = details?.Species;
             if (names != null && names.Count > 0)
             {
